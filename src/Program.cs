@@ -528,7 +528,7 @@ namespace TormeRix
                 Console.WriteLine("Start Sent the email");
 
                 MailMessage mail = new MailMessage();
-                SmtpClient smtpClient = new SmtpClient("smtp.mailrelay.example");
+                SmtpClient smtpClient = new SmtpClient(ConfigurationManager.AppSettings["SmtpServer"]);
                 mail.From = new MailAddress("donotreply@mailrelay.example");
                 // Recipients are a semicolon separated list; an empty entry, such as one left by a
                 // trailing semicolon, makes MailAddressCollection.Add throw and no mail is sent.
