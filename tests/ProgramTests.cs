@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using TormeRix;
 using Xunit;
@@ -20,8 +19,7 @@ namespace TormeRix.Tests
                 table.Columns.Add(column, typeof(string));
             foreach (var (name, state, minutesOld) in jobs)
             {
-                string created = DateTime.UtcNow.AddMinutes(-minutesOld).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                table.Rows.Add(name, name + "-key", name + "-key", state, created, "", name + " info");
+                table.Rows.Add(name, name + "-key", name + "-key", state, Database.Utc(minutesOld), "", name + " info");
             }
             return table;
         }
