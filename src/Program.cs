@@ -190,10 +190,7 @@ namespace TormeRix
                 WriteToLogs("IsJobHung", ex);
                 // Write log file for troubleshoot
                 string temp_path = ConfigurationManager.AppSettings["LogFilePath"];
-                // This writer overwrites the day's log file rather than appending, after
-                // WriteToLogs has already appended to the same path, so earlier entries for that
-                // day are replaced.
-                using (StreamWriter writer = new StreamWriter(temp_path + DateTime.Now.ToString("MM-dd-yyyy") + ".txt"))
+                using (StreamWriter writer = new StreamWriter(temp_path + DateTime.Now.ToString("MM-dd-yyyy") + ".txt", true))
                 {
                     writer.WriteLine("Error Retrieved data from Orchestrator database" + DateTime.Now.ToString() + " " + ex.Message + " " + ex.StackTrace);
                 }

@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using MimeKit;
 using Microsoft.Data.Sqlite;
 using TormeRix.Stubs;
 using Xunit;
@@ -45,5 +47,21 @@ namespace TormeRix.Tests
                 command.Parameters.AddWithValue("$p" + i, values[i]);
             command.ExecuteNonQuery();
         }
+    }
+
+    // The mail relay stand-in, started once for the test run, writing to a temporary folder.
+    static class Mail
+    {
+        static readonly string Folder = Path.Combine(Path.GetTempPath(), "tormerix-tests-mail-" + Guid.NewGuid().ToString("N"));
+
+        static Mail() => MailRelayStandIn.Start(Folder);
+
+        public static void Clear()
+        {
+            foreach (var file in Directory.GetFiles(Folder)) System.IO.File.Delete(file);
+        }
+
+        public static MimeMessage[] Received() =>
+            Directory.GetFiles(Folder, "*.eml").Select(file => MimeMessage.Load(file)).ToArray();
     }
 }
