@@ -21,7 +21,7 @@ namespace TormeRix.Stubs
 
         public SqlServerStandIn(string databaseFile, int port = 1433)
         {
-            connectionString = new SqliteConnectionStringBuilder { DataSource = databaseFile }.ToString();
+            connectionString = "Data Source=" + databaseFile;
             CreateTables(databaseFile);
             listener = new TcpListener(IPAddress.Loopback, port);
         }
