@@ -199,10 +199,9 @@ namespace TormeRix
             }
             finally
             {
-                // If reading a setting or constructing the connection throws before myConnection
-                // is assigned, this line throws a NullReferenceException that replaces the
-                // original exception.
-                myConnection.Close();
+                // myConnection is still null if reading a setting or constructing the connection
+                // threw, and the original exception then goes on unchanged.
+                myConnection?.Close();
             }
             Console.WriteLine("IsJobHung End");
             return hung;
@@ -306,7 +305,7 @@ namespace TormeRix
             }
             finally
             {
-                myConnection.Close();
+                myConnection?.Close();
             }
             Console.WriteLine("IsJobErrorAtEndofExecution End");
             return ErroredAtEndofRun;
@@ -422,9 +421,9 @@ namespace TormeRix
             }
             finally
             {
-                // Same ordering rule as the other queries: myConnection is null if the failure
-                // happens before it is created, and Close then throws in place of the real error.
-                myConnection.Close();
+                // Same as the other queries: myConnection is null if the failure happens before it
+                // is created, and the real error goes on.
+                myConnection?.Close();
             }
 
             return dtJobStatus;
@@ -524,12 +523,12 @@ namespace TormeRix
             {
                 Console.WriteLine("Start Sent the email");
 
-                MailMessage mail = new MailMessage();
-                SmtpClient smtpClient = new SmtpClient(ConfigurationManager.AppSettings["SmtpServer"]);
+                using MailMessage mail = new MailMessage();
+                using SmtpClient smtpClient = new SmtpClient(ConfigurationManager.AppSettings["SmtpServer"]);
                 mail.From = new MailAddress("donotreply@mailrelay.example");
-                // Recipients are a semicolon separated list; an empty entry, such as one left by a
-                // trailing semicolon, makes MailAddressCollection.Add throw and no mail is sent.
-                string[] emailTo_strAry = emailTo.Split(';');
+                // Recipients are a semicolon separated list; empty entries, such as one left by a
+                // trailing semicolon, are skipped.
+                string[] emailTo_strAry = emailTo.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 if (emailTo_strAry.Length != 0)
                 {
                     foreach (string emailrec in emailTo_strAry)
