@@ -18,7 +18,7 @@ namespace TormeRix
                 DataRow[] jobsInStoppedStatus = null;
                 DataRow[] jobsinPendingStateAndNotStartedWithinSLA = null;
                 DataRow[] jobsRunningWithPotentialHung = null;
-                DataRow[] jobsSuccessfulWithPotentialHung = null;
+                DataRow[] jobsSuccessfulWithPotentialError = null;
 
                 // Everything below works on this single snapshot, so the state filters all see the
                 // same rows; any failure here goes to the catch and produces the admin alert
@@ -43,16 +43,16 @@ namespace TormeRix
                 //Jobs in success state but actually errored out at the end of the run
                 if (ConfigurationManager.AppSettings["EnableGetJobsInSuccessModeWithPotentialError"] == "Yes")
                 {
-                    jobsSuccessfulWithPotentialHung = GetJobsInSuccessModeWithPotentialError(getAllJobsDetails);
+                    jobsSuccessfulWithPotentialError = GetJobsInSuccessModeWithPotentialError(getAllJobsDetails);
                 }
 
                 // Send email if there are jobs to include in the email
                 if ((jobsInStoppedStatus != null && jobsInStoppedStatus.Length != 0)
                    || (jobsRunningWithPotentialHung != null && jobsRunningWithPotentialHung.Length != 0)
-                   || (jobsSuccessfulWithPotentialHung != null && jobsSuccessfulWithPotentialHung.Length != 0)
+                   || (jobsSuccessfulWithPotentialError != null && jobsSuccessfulWithPotentialError.Length != 0)
                    || (jobsinPendingStateAndNotStartedWithinSLA != null &&  jobsinPendingStateAndNotStartedWithinSLA.Length != 0 )   )
                 {
-                    var emailbody = CreateEmailBody(jobsInStoppedStatus, jobsRunningWithPotentialHung, jobsSuccessfulWithPotentialHung, jobsinPendingStateAndNotStartedWithinSLA);
+                    var emailbody = CreateEmailBody(jobsInStoppedStatus, jobsRunningWithPotentialHung, jobsSuccessfulWithPotentialError, jobsinPendingStateAndNotStartedWithinSLA);
 
                     //Send email
                     SendEmail("ZENTETOR Job Health Notification", emailbody, ConfigurationManager.AppSettings["ToEmail"]);
@@ -94,8 +94,8 @@ namespace TormeRix
                         // The exception list is a semicolon separated list of process names; a job
                         // whose Name matches one exactly, including case, is never checked for
                         // hanging. A missing setting makes Split throw on null.
-                        string[] properties2 = ConfigurationManager.AppSettings["OrchestratorHungJobExceptionProcessNames"].Split(';');
-                        if (!properties2.Contains(jobsInRunning["Name"]))
+                        string[] hungJobExceptionProcessNames = ConfigurationManager.AppSettings["OrchestratorHungJobExceptionProcessNames"].Split(';');
+                        if (!hungJobExceptionProcessNames.Contains(jobsInRunning["Name"]))
                         {
                             // One query against the robot log database runs per running job, each
                             // on its own connection with a 30 second timeout, so run time grows
@@ -172,9 +172,9 @@ namespace TormeRix
                             // offset. A job counts as hung when any returned row is older than
                             // HungMinuteSetting minutes, so the query decides which rows represent
                             // the latest activity.
-                            TimeSpan diff2 = DateTime.UtcNow.Subtract(date);
-                            Console.WriteLine(diff2.ToString());
-                            if (diff2.TotalMinutes > Convert.ToDouble(ConfigurationManager.AppSettings["HungMinuteSetting"]))
+                            TimeSpan timeSinceLastLog = DateTime.UtcNow.Subtract(date);
+                            Console.WriteLine(timeSinceLastLog.ToString());
+                            if (timeSinceLastLog.TotalMinutes > Convert.ToDouble(ConfigurationManager.AppSettings["HungMinuteSetting"]))
                             {
                                 hung = true;
                                 break;
@@ -189,8 +189,8 @@ namespace TormeRix
             {
                 WriteToLogs("IsJobHung", ex);
                 // Write log file for troubleshoot
-                string temp_path = ConfigurationManager.AppSettings["LogFilePath"];
-                using (StreamWriter writer = new StreamWriter(temp_path + DateTime.Now.ToString("MM-dd-yyyy") + ".txt", true))
+                string logFilePath = ConfigurationManager.AppSettings["LogFilePath"];
+                using (StreamWriter writer = new StreamWriter(logFilePath + DateTime.Now.ToString("MM-dd-yyyy") + ".txt", true))
                 {
                     writer.WriteLine("Error Retrieved data from Orchestrator database" + DateTime.Now.ToString() + " " + ex.Message + " " + ex.StackTrace);
                 }
@@ -212,21 +212,21 @@ namespace TormeRix
         {
             Console.WriteLine("GetJobsInSuccessModeWithPotentialError Start");
 
-            List<DataRow> jobsSuccessfulWithPotentialErroDT = new List<DataRow>();
+            List<DataRow> jobsSuccessfulWithPotentialErrorDT = new List<DataRow>();
             try
             {
                 DataRow[] jobsSuccessfulDT = getAllJobsDetails.Select("State = 5");
                 Console.WriteLine("Jobs Success count:  " + jobsSuccessfulDT.Length.ToString());
                 if (jobsSuccessfulDT.Length != 0)
                 {
-                    foreach (DataRow jobsSuccssful in jobsSuccessfulDT)
+                    foreach (DataRow jobsSuccessful in jobsSuccessfulDT)
                     {
                         // One log query runs per successful job returned by the job query, so the
                         // size of that result drives how long this step takes.
-                        if (IsJobErrorAtEndofExecution(jobsSuccssful["Key"].ToString()))
+                        if (IsJobErrorAtEndofExecution(jobsSuccessful["Key"].ToString()))
                         {
-                            jobsSuccessfulWithPotentialErroDT.Add(jobsSuccssful);
-                            Console.WriteLine("Jobs Errored before execution but still marked as Success:  " + jobsSuccssful["Key"].ToString());
+                            jobsSuccessfulWithPotentialErrorDT.Add(jobsSuccessful);
+                            Console.WriteLine("Jobs Errored before execution but still marked as Success:  " + jobsSuccessful["Key"].ToString());
                         }
                     }
                 }
@@ -238,7 +238,7 @@ namespace TormeRix
             }
             Console.WriteLine("GetJobsInSuccessModeWithPotentialError End");
 
-            return jobsSuccessfulWithPotentialErroDT.ToArray();
+            return jobsSuccessfulWithPotentialErrorDT.ToArray();
         }
 
 
@@ -364,9 +364,9 @@ namespace TormeRix
                             // CreationTime is also measured against UtcNow. For example, with
                             // PendingMinuteSetting at 30, a job created 45 minutes ago in UTC is
                             // reported and one created 20 minutes ago is not.
-                            TimeSpan diff1 = DateTime.UtcNow.Subtract(date);
-                            Console.WriteLine(diff1.ToString());
-                            if (diff1.TotalMinutes > Convert.ToDouble(ConfigurationManager.AppSettings["PendingMinuteSetting"]))
+                            TimeSpan timeSinceCreation = DateTime.UtcNow.Subtract(date);
+                            Console.WriteLine(timeSinceCreation.ToString());
+                            if (timeSinceCreation.TotalMinutes > Convert.ToDouble(ConfigurationManager.AppSettings["PendingMinuteSetting"]))
                             {
                                 jobsinPendingStateAndNotStartedWithinSLADT.Add(jobsinPending);
                                 Console.WriteLine("Job in pending status and > SLA" + jobsinPending["Key"].ToString());
@@ -484,9 +484,9 @@ namespace TormeRix
                 //create the jobs successful with potential error email body
                 if (jobsSuccessfulWithPotentialErrorDT != null && jobsSuccessfulWithPotentialErrorDT.Length != 0)
                 {
-                    foreach (DataRow jobsSuccessfulwithPotentialHung in jobsSuccessfulWithPotentialErrorDT)
+                    foreach (DataRow jobsSuccessfulWithPotentialError in jobsSuccessfulWithPotentialErrorDT)
                     {
-                        emailbody = emailbody + "<tr><td><p>" + jobsSuccessfulwithPotentialHung["Name"]?.ToString() + "<br> Job Key: " + jobsSuccessfulwithPotentialHung["JobKey"]?.ToString() + "</p></td><td bgcolor='#FFC300'><b>Warning. Needs Attention</b></td><td> " + jobsSuccessfulwithPotentialHung["EndTime"].ToString() + "</td> <td> Warning!. It appears that the job is in Success Status but errors were found in the logs indicating that the Bot actually errored.  Please review the job and investigate. Thank you!. " + jobsSuccessfulwithPotentialHung["Info"]?.ToString() + "</td> </tr>";
+                        emailbody = emailbody + "<tr><td><p>" + jobsSuccessfulWithPotentialError["Name"]?.ToString() + "<br> Job Key: " + jobsSuccessfulWithPotentialError["JobKey"]?.ToString() + "</p></td><td bgcolor='#FFC300'><b>Warning. Needs Attention</b></td><td> " + jobsSuccessfulWithPotentialError["EndTime"].ToString() + "</td> <td> Warning!. It appears that the job is in Success Status but errors were found in the logs indicating that the Bot actually errored.  Please review the job and investigate. Thank you!. " + jobsSuccessfulWithPotentialError["Info"]?.ToString() + "</td> </tr>";
                     }
                 }
 
