@@ -533,7 +533,7 @@ namespace TormeRix
                 {
                     foreach (string emailrec in emailTo_strAry)
                     {
-                        mail.To.Add(emailrec.ToString());
+                        mail.To.Add(emailrec);
                     }
                 }
                 mail.Subject = emailSubject;
